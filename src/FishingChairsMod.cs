@@ -65,6 +65,19 @@ namespace FishingChairsMod {
     [Serializable] public sealed class Command { public int sequence, serial, kind, protocol = 1; public string action; public Vector3 position, normal; }
     [Serializable] public sealed class Snapshot { public string world; public int protocol = 1; public List<ChairData> chairs = new(); }
     [Serializable] public sealed class Reply { public int sequence, serial; public string message; }
+    /// <summary>
+    /// Each broadcast carries a single JSON string: a Command, a Snapshot or a Reply.
+    /// </summary>
+    public struct RequestMessage : IBroadcast { public string json; }
+    public struct StateMessage : IBroadcast { public string json; }
+    public struct ReplyMessage : IBroadcast { public string json; }
+    /// <summary>
+    /// The team's money. Charge refuses, changing nothing, when the money is short.
+    /// </summary>
+    public static class Wallet {
+        public static bool Charge(Player player, int amount) { var money = MoneyManager.Instance; if (money == null || money.Money < amount) return false; money.RemoveMoney(amount, player); return true; }
+        public static void Credit(Player player, int amount) { if (MoneyManager.Instance != null) MoneyManager.Instance.AddMoney(amount, player); }
+    }
     public static class Codec {
         /// <summary>
         /// Replace makes lists read from JSON take the place of the field-initialized ones instead
@@ -195,4 +208,31 @@ namespace FishingChairsMod {
         /// </summary>
         void LateUpdate(){Item item=GetComponent<Item>();ChairData data=Plugin.Instance==null?null:Plugin.Instance.Find(ChairItem.Serial(item));if(data!=null&&data.deployed&&item!=null&&item.SyncedHolder==null)transform.SetPositionAndRotation(data.position,data.Rotation);}
     }
+    /// <summary>
+    /// Hotbar slots that hold a chair show it with the chair's own material. The slot's first
+    /// material is kept, so a slot that holds anything else gets the game's own back.
+    /// </summary>
+    public sealed class FishingChairInventoryIcon : MonoBehaviour {
+        Material original;
+        public static void RefreshAll() {
+            foreach (var slot in FindObjectsByType<InventorySlot>(FindObjectsInactive.Include)) {
+                if (slot.Renderer == null) continue;
+                var icon = slot.GetComponent<FishingChairInventoryIcon>(); if (icon == null) { icon = slot.gameObject.AddComponent<FishingChairInventoryIcon>(); icon.original = slot.Renderer.sharedMaterial; }
+                var model = ChairItem.Is(slot.Item) ? slot.Item.GetComponentsInChildren<Renderer>(true).FirstOrDefault(r => r.enabled) : null;
+                slot.Renderer.sharedMaterial = model != null ? model.sharedMaterial : icon.original;
+            }
+        }
+    }
+    /// <summary>
+    /// The game's own interaction on E is skipped while the add-on uses E.
+    /// </summary>
+    [HarmonyPatch(typeof(Interactable), nameof(Interactable.Interact))]
+    static class InteractPatch { static bool Prefix() => Plugin.Instance == null || !Plugin.Instance.CapturesInteract(); }
+    [HarmonyPatch(typeof(Interactable), nameof(Interactable.SetHovered))]
+    static class HoverPatch { static void Postfix(Interactable __instance, bool hovered) { if (Plugin.Instance != null) Plugin.Instance.SetHoveredInteractable(__instance, hovered); } }
+    /// <summary>
+    /// Runs before the game pays for and despawns the item, so the sold chair's record is dropped.
+    /// </summary>
+    [HarmonyPatch(typeof(MoneyManager), nameof(MoneyManager.SellItem))]
+    static class SalePatch { static void Prefix(Item item) { if (Plugin.Instance != null) Plugin.Instance.CompleteSale(item); } }
 }
