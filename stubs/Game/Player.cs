@@ -32,6 +32,7 @@ public sealed class Player : NetworkBehaviour
         var go = new GameObject(name); go.AddComponent<NetworkObject>();
         foreach (var type in new[] { typeof(PlayerCamera), typeof(PlayerMovement), typeof(PlayerDying), typeof(PlayerInventory), typeof(PlayerHolding), typeof(PlayerHands), typeof(PlayerInteraction) }) go.AddComponent(type);
         var player = go.AddComponent<Player>(); player.SteamID = steamId; player.SteamName = name;
+        var body = go.AddComponent<BoxCollider>(); body.center = new Vector3(0, .9f, 0); body.size = new Vector3(.5f, 1.8f, .5f);
         player.CamObject = new GameObject("Camera").transform; player.CamObject.SetParent(go.transform, false);
         go.transform.position = position; player.Pose();
         if (InstanceFinder.IsServerStarted) InstanceFinder.ServerManager.Spawn(go, owner);
