@@ -152,7 +152,7 @@ public class JobTests
         using Process host = Start.Launch(Start.NewFolder(), "host --port " + port);
         while (!host.StandardOutput.ReadLine().StartsWith("Hosting")) { }
         using Process client = Start.Launch(Start.NewFolder(), "client --port " + port);
-        client.StandardInput.Write("look 3 1.6 3\ntap f4\nclick Lawn Chair\nwait 1\nstate\nquit\n");
+        client.StandardInput.Write("wait 1\nlook 3 1.6 3\ntap f4\nclick Lawn Chair\nwait 1\nstate\nquit\n");
         string output = client.StandardOutput.ReadToEnd();
         host.StandardInput.Write("state\nquit\n");
         string hostOutput = host.StandardOutput.ReadToEnd();
