@@ -25,11 +25,12 @@ public class Item : FishNet.Object.NetworkBehaviour
     /// <summary>Builds an item prefab as the game's tables hold it: a small box with a solid collider and a pick-up trigger.</summary>
     public static T CreatePrefab<T>(string name, byte id, int cost, Transform parent) where T : Item
     {
-        GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube); go.name = name; go.transform.SetParent(parent, false); go.transform.localScale = new Vector3(.3f, .3f, .3f);
+        var go = new GameObject(name); go.transform.SetParent(parent, false);
+        GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube); body.transform.SetParent(go.transform, false); body.transform.localScale = new Vector3(.3f, .3f, .3f);
         go.AddComponent<FishNet.Object.NetworkObject>(); go.AddComponent<RigidbodySync>();
         var pickUp = go.AddComponent<SphereCollider>(); pickUp.isTrigger = true;
-        var item = go.AddComponent<T>(); item._id = id; item._cost = cost; item._worth = cost / 2; item._mesh = go.GetComponent<MeshFilter>().sharedMesh;
-        item._worldColliders = [go.GetComponent<BoxCollider>()]; item._pickUpCollider = pickUp; item._renderers = [go.GetComponent<Renderer>()];
+        var item = go.AddComponent<T>(); item._id = id; item._cost = cost; item._worth = cost / 2; item._mesh = body.GetComponent<MeshFilter>().sharedMesh;
+        item._worldColliders = [body.GetComponent<BoxCollider>()]; item._pickUpCollider = pickUp; item._renderers = [body.GetComponent<Renderer>()];
         return item;
     }
     public void LoadFromSave(SavedItem saved) { BettingMultiplier = saved.BettingMultiplier; Weight = saved.Weight; KillScoreMultiplier = saved.KillScoreMultiplier; }
