@@ -1,6 +1,5 @@
 // Stand-in for BepInEx: the plug-in attribute and base class, its logger, its paths and the chainloader.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -35,7 +34,6 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        public static readonly List<BaseUnityPlugin> Plugins = [];
         /// <summary>Adds each [BepInPlugin] class of the assembly to a new GameObject of its own, so that its Awake runs.</summary>
         public static void LoadPlugins(Assembly assembly)
         {
@@ -44,7 +42,7 @@ namespace BepInEx.Bootstrap
             {
                 var host = new GameObject(type.GetCustomAttribute<BepInPlugin>().GUID);
                 UnityEngine.Object.DontDestroyOnLoad(host);
-                Plugins.Add((BaseUnityPlugin)host.AddComponent(type));
+                host.AddComponent(type);
             }
         }
     }

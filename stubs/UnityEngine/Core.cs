@@ -106,7 +106,6 @@ namespace UnityEngine
             if (!includeInactive && !activeInHierarchy) return [];
             return components.OfType<T>().Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>(includeInactive))).ToArray();
         }
-        public static GameObject Find(string name) => All.FirstOrDefault(g => g.activeInHierarchy && g.name == name);
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -157,7 +156,7 @@ namespace UnityEngine
         public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
     }
 
-    public static class Time { public static float unscaledTime { get; internal set; } public static float deltaTime => PlayerLoop.FrameSeconds; }
+    public static class Time { public static float unscaledTime { get; internal set; } }
     public static class Debug { public static void Log(object message) => Console.WriteLine(message); }
 
     /// <summary>The engine's frame: input, Update, LateUpdate and OnGUI on every active behaviour, in execution order.</summary>
