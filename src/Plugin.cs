@@ -45,11 +45,11 @@ public sealed class Plugin : BaseUnityPlugin {
         try {
             if (File.Exists(savePath)) {
                 save = Codec.FromJson<SaveData>(File.ReadAllText(savePath));
-                // Only version 1 is accepted. A file that cannot be read also clears
-                // persistenceReady, so Persist never overwrites it.
+                // Only version 1 is accepted. A file that cannot be read leaves an empty save in
+                // memory and clears persistenceReady, so Persist never overwrites it.
                 if (save == null || save.version != 1 || save.worlds == null) throw new Exception("Unrecognized save format");
             }
-        } catch (Exception ex) { persistenceReady = false; Status = "Fishing Chair save data could not be read; actions are paused."; Logger.LogError(ex); }
+        } catch (Exception ex) { save = new(); persistenceReady = false; Status = "Fishing Chair save data could not be read; actions are paused."; Logger.LogError(ex); }
         // Each message carries a single JSON string.
         GenericWriter<RequestMessage>.SetWrite((w, v) => w.WriteString(v.json));
         GenericReader<RequestMessage>.SetRead(r => new RequestMessage { json = r.ReadStringAllocated() });

@@ -8,6 +8,8 @@ public class JobTests
     [Theory]
     [InlineData("not json")]
     [InlineData("{\"version\":2,\"nextSerial\":1,\"worlds\":[]}")]
+    [InlineData("")]
+    [InlineData("{\"version\":1,\"worlds\":null}")]
     public void Load_pauses_every_action_when_the_save_cannot_be_read(string content)
     {
         Assert.Contains("[Info   :Fishing Chairs Mod] Fishing Chairs Mod 0.1.2 loaded.", Start.Run(""));
