@@ -120,6 +120,7 @@ public sealed class Plugin : BaseUnityPlugin {
             manager.ServerManager.UnregisterBroadcast<RequestMessage>(Receive);
             manager.ClientManager.UnregisterBroadcast<StateMessage>(ReceiveState);
             manager.ClientManager.UnregisterBroadcast<ReplyMessage>(ReceiveReply);
+            manager.ServerManager.OnRemoteConnectionState -= ForgetClient;
         }
         manager = InstanceFinder.NetworkManager;
         if (manager == null) return;
@@ -127,6 +128,7 @@ public sealed class Plugin : BaseUnityPlugin {
         manager.ServerManager.RegisterBroadcast<RequestMessage>(Receive, true);
         manager.ClientManager.RegisterBroadcast<StateMessage>(ReceiveState);
         manager.ClientManager.RegisterBroadcast<ReplyMessage>(ReceiveReply);
+        manager.ServerManager.OnRemoteConnectionState += ForgetClient;
     }
 
     /// <summary>
@@ -148,6 +150,11 @@ public sealed class Plugin : BaseUnityPlugin {
     /// after these checks pass.
     /// </summary>
     private void Receive(NetworkConnection connection, RequestMessage message, Channel channel) { if (!InstanceFinder.IsServerStarted || message.json == null || message.json.Length > 2048) return; try { var cmd = Codec.FromJson<Command>(message.json); if (cmd == null || cmd.protocol != 1 || cmd.sequence <= 0) return; if (lastSequence.TryGetValue(connection.ClientId, out int previous) && cmd.sequence <= previous) return; if (rateLimit.TryGetValue(connection.ClientId, out float last) && Time.unscaledTime - last < 0.1f) return; lastSequence[connection.ClientId] = cmd.sequence; rateLimit[connection.ClientId] = Time.unscaledTime; var player = FindObjectsByType<Player>().FirstOrDefault(p => p.Owner == connection); if (player != null) Execute(player, cmd, connection); } catch (Exception ex) { Logger.LogWarning("Rejected Fishing Chair request: " + ex.Message); } }
+    /// <summary>
+    /// A client id can be reused once its client has left, so a leaving client's sequence and rate
+    /// state are dropped with it.
+    /// </summary>
+    private void ForgetClient(NetworkConnection connection, RemoteConnectionStateArgs args) { if (args.ConnectionState == RemoteConnectionState.Stopped) { lastSequence.Remove(connection.ClientId); rateLimit.Remove(connection.ClientId); } }
 
     private void SetStatus(string message) { Status = message; statusUntil = Time.unscaledTime + 4f; }
     /// <summary>

@@ -156,12 +156,17 @@ public class JobTests
         using Process client = Start.Launch(Start.NewFolder(), "client --port " + port);
         client.StandardInput.Write("wait 1\nlook 3 1.6 3\ntap f4\nclick Lawn Chair\nwait 1\nstate\nquit\n");
         string output = client.StandardOutput.ReadToEnd();
+        client.WaitForExit();
+        using Process rejoined = Start.Launch(Start.NewFolder(), "client --port " + port);
+        rejoined.StandardInput.Write("wait 1\nlook 3 1.6 3\ntap f4\nclick Fishing Stool\nwait 1\nquit\n");
+        string rejoinedOutput = rejoined.StandardOutput.ReadToEnd();
         host.StandardInput.Write("state\nquit\n");
         string hostOutput = host.StandardOutput.ReadToEnd();
-        client.WaitForExit(); host.WaitForExit();
+        rejoined.WaitForExit(); host.WaitForExit();
         Assert.Contains("status: Waiting for the host...", output);
         Assert.Contains("status: Lawn Chair purchased.", output);
         Assert.Contains("\"kind\":1,\"owner\":1002,\"occupant\":0,\"ownerName\":\"Guest\"", output);
-        Assert.Contains("money 500", hostOutput);
+        Assert.Contains("status: Fishing Stool purchased.", rejoinedOutput);
+        Assert.Contains("money 250", hostOutput);
     }
 }

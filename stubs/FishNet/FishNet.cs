@@ -1,5 +1,6 @@
 // Stand-in for FishNet: a small working replacement. A host listens on a loopback TCP port, clients connect, and broadcasts
 // travel as frames written by the registered GenericWriter and read by the GenericReader, dispatched in NetworkManager.Update.
+// As with FishNet's transports, a client id is reused once its client has left.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -16,7 +17,12 @@ using FishNet.Serializing;
 using FishNet.Transporting;
 using UnityEngine;
 
-namespace FishNet.Transporting { public enum Channel : byte { Reliable, Unreliable } }
+namespace FishNet.Transporting
+{
+    public enum Channel : byte { Reliable, Unreliable }
+    public enum RemoteConnectionState : byte { Stopped, Started }
+    public readonly struct RemoteConnectionStateArgs(RemoteConnectionState connectionState) { public readonly RemoteConnectionState ConnectionState = connectionState; }
+}
 namespace FishNet.Broadcast { public interface IBroadcast { } }
 
 namespace FishNet.Serializing
@@ -125,8 +131,9 @@ namespace FishNet.Managing
     {
         readonly Handlers<NetworkConnection> handlers = new();
         readonly ConcurrentDictionary<int, NetworkConnection> clients = new();
-        TcpListener listener; int lastClientId;
+        TcpListener listener;
         public bool Started { get; private set; }
+        public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
         /// <summary>The host's own client, which is the server's connection to itself.</summary>
         public NetworkConnection LocalConnection { get; } = new(0, true) { Authenticated = true };
         public void StartConnection(ushort port)
@@ -139,15 +146,21 @@ namespace FishNet.Managing
                     while (true)
                     {
                         TcpClient socket = listener.AcceptTcpClient(); socket.NoDelay = true;
-                        var connection = new NetworkConnection(Interlocked.Increment(ref lastClientId), false, socket.GetStream()) { Authenticated = true };
-                        clients[connection.ClientId] = connection;
-                        new Thread(() => { NetworkConnection.Receive(socket.GetStream(), f => manager.inbox.Enqueue(() => Deliver(f, connection))); clients.TryRemove(connection.ClientId, out _); }) { IsBackground = true }.Start();
+                        int id = 1; while (clients.ContainsKey(id)) id++;
+                        var connection = new NetworkConnection(id, false, socket.GetStream()) { Authenticated = true };
+                        clients[id] = connection; Raise(connection, RemoteConnectionState.Started);
+                        new Thread(() =>
+                        {
+                            NetworkConnection.Receive(socket.GetStream(), f => manager.inbox.Enqueue(() => Deliver(f, connection)));
+                            Raise(connection, RemoteConnectionState.Stopped); clients.TryRemove(id, out _);
+                        }) { IsBackground = true }.Start();
                     }
                 }
                 catch (Exception) { }
             }) { IsBackground = true }.Start();
         }
         public void StopConnection() { Started = false; listener?.Stop(); }
+        void Raise(NetworkConnection connection, RemoteConnectionState state) => manager.inbox.Enqueue(() => OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs(state)));
         internal void Deliver(byte[] frame, NetworkConnection from) { if (Started) handlers.Dispatch(frame, from, from.Authenticated); }
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null) { var nob = go.GetComponent<NetworkObject>(); nob.IsSpawned = true; nob.Owner = ownerConnection; }
         public void Despawn(GameObject go) { var nob = go.GetComponent<NetworkObject>(); nob.IsSpawned = false; nob.IsDeinitializing = true; UnityEngine.Object.Destroy(go); }
