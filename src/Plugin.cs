@@ -70,7 +70,7 @@ public sealed class Plugin : BaseUnityPlugin {
             catch (Exception ex) { registrationFailed = true; Status = "Fishing Chair registration failed; see the BepInEx log."; Logger.LogError(ex); }
         }
         if (ChairItem.Ready && !catalogReady) { catalogReady = true; Log("Fishing Chair catalog ready."); }
-        if (catalogReady && Time.unscaledTime >= nextVendorScan) { nextVendorScan = Time.unscaledTime + 0.15f; nearMoneyVendor = FocusedMoneyVendor(Player.LocalPlayer, 5f) != null; }
+        if (catalogReady && Time.unscaledTime >= nextVendorScan) { nextVendorScan = Time.unscaledTime + 0.15f; nearMoneyVendor = FocusedMoneyVendor(Player.LocalPlayer, Rules.VendorRange) != null; }
         var keyboard = Keyboard.current;
         if (catalogReady && nearMoneyVendor && keyboard != null && keyboard.f4Key.wasPressedThisFrame) SetShop(!shopOpen);
         if (shopOpen && ((keyboard != null && keyboard.escapeKey.wasPressedThisFrame) || !nearMoneyVendor)) SetShop(false);
@@ -196,7 +196,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// back, so it accepts surfaces from 0.35 m above to 0.45 m below. Hits whose normal is more
     /// than 60° from the claimed one (dot &lt; 0.5) are skipped.
     /// </summary>
-    private bool Ground(Player player, Command cmd, Item chair, out RaycastHit hit) { hit = default; if (!Rules.Finite(cmd.position.x) || !Rules.Finite(cmd.position.y) || !Rules.Finite(cmd.position.z) || !Rules.SurfaceAllowed(cmd.normal.y) || Vector3.Distance(cmd.position, player.CamObject.position) > 8.35f) return false; Vector3 n = cmd.normal.normalized;
+    private bool Ground(Player player, Command cmd, Item chair, out RaycastHit hit) { hit = default; if (!Rules.Finite(cmd.position.x) || !Rules.Finite(cmd.position.y) || !Rules.Finite(cmd.position.z) || !Rules.SurfaceAllowed(cmd.normal.y) || Vector3.Distance(cmd.position, player.CamObject.position) > Rules.DeployRange + .35f) return false; Vector3 n = cmd.normal.normalized;
         foreach (var candidate in Physics.RaycastAll(cmd.position + n * .35f, -n, 0.8f, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance)) { if (candidate.collider.gameObject.layer == LayerMask.NameToLayer("Water") || candidate.collider.GetComponentInParent<Player>() != null || candidate.collider.GetComponentInParent<Item>() != null || !Rules.SurfaceAllowed(candidate.normal.y) || Vector3.Dot(candidate.normal, n) < 0.5f) continue; hit = candidate; return true; }
         return false; }
     private float Distance(Player player, Item item) => Mathf.Min(Vector3.Distance(player.transform.position, item.transform.position), player.CamObject == null ? float.MaxValue : Vector3.Distance(player.CamObject.position, item.transform.position));
@@ -213,11 +213,11 @@ public sealed class Plugin : BaseUnityPlugin {
             // credited back and the exception goes on to the outer catch, which sends the error
             // reply. The serial is taken before spawning, so a failed purchase still uses up that
             // number. A kind outside 0..2 returns with no reply.
-            if (cmd.action == "buy") { if (cmd.kind is < 0 or >= 3) return; if (FocusedMoneyVendor(player, 5f) == null) { Respond(cmd, connection, "Look at a money vendor to buy a chair."); return; } int slot = OpenSlot(player); if (slot < 0) { Respond(cmd, connection, "Free an inventory slot before buying a chair."); return; } int price = Rules.Prices[cmd.kind]; if (!Wallet.Charge(player, price)) { Respond(cmd, connection, "You need $" + price.ToString("N0") + " to buy a chair."); return; } int serial = save.nextSerial++; try { SpawnChair(player, slot, serial, cmd.kind); } catch { Wallet.Credit(player, price); throw; } Current.Add(new ChairData { serial = serial, kind = cmd.kind, owner = player.SteamID, ownerName = player.SteamName }); Persist(); Broadcast(); Respond(cmd, connection, ChairItem.Name(cmd.kind) + " purchased.", serial); return; }
+            if (cmd.action == "buy") { if (cmd.kind is < 0 or >= 3) return; if (FocusedMoneyVendor(player, Rules.VendorRange) == null) { Respond(cmd, connection, "Look at a money vendor to buy a chair."); return; } int slot = OpenSlot(player); if (slot < 0) { Respond(cmd, connection, "Free an inventory slot before buying a chair."); return; } int price = Rules.Prices[cmd.kind]; if (!Wallet.Charge(player, price)) { Respond(cmd, connection, "You need $" + price.ToString("N0") + " to buy a chair."); return; } int serial = save.nextSerial++; try { SpawnChair(player, slot, serial, cmd.kind); } catch { Wallet.Credit(player, price); throw; } Current.Add(new ChairData { serial = serial, kind = cmd.kind, owner = player.SteamID, ownerName = player.SteamName }); Persist(); Broadcast(); Respond(cmd, connection, ChairItem.Name(cmd.kind) + " purchased.", serial); return; }
             var data = Find(cmd.serial); var item = FindChair(cmd.serial); if (data == null || item == null) { Respond(cmd, connection, "That Fishing Chair is unavailable."); return; }
             // The 0.35 m beyond the 4 m in the message absorbs position differences between client
             // and host.
-            bool held = item.SyncedHolder == player; if (!held && Distance(player, item) > 4.35f) { Respond(cmd, connection, "Move within " + 4f.ToString("0") + " metres of the Fishing Chair."); return; }
+            bool held = item.SyncedHolder == player; if (!held && Distance(player, item) > Rules.UseRange + .35f) { Respond(cmd, connection, "Move within " + Rules.UseRange.ToString("0") + " metres of the Fishing Chair."); return; }
             if (cmd.action == "deploy") { if (!held || data.deployed) { Respond(cmd, connection, "Hold that Fishing Chair before deploying it."); return; } if (!Ground(player, cmd, item, out RaycastHit hit)) { Respond(cmd, connection, "Look at an upward-facing surface within 8 metres."); return; }
                 // The chair is detached from inventory, hand and held-item state before it is
                 // placed, so no part of the player still refers to it. It is raised 0.015 m off
@@ -258,7 +258,7 @@ public sealed class Plugin : BaseUnityPlugin {
         }
         // An alignment of 0.72 is roughly 44° off the view direction. Each better candidate raises
         // the bar.
-        NPC best = null; float bestAlignment = .72f;
+        NPC best = null; float bestAlignment = Rules.VendorLookDot;
         foreach (NPC vendor in FindObjectsByType<NPC>().Where(IsMoneyVendor)) {
             Vector3 anchor = vendor.MouthPosForItems != null ? vendor.MouthPosForItems.position : vendor.transform.position + Vector3.up;
             Vector3 delta = anchor - player.CamObject.position;
@@ -374,7 +374,7 @@ public sealed class Plugin : BaseUnityPlugin {
         } return null; }
     private Item InteractionTarget() {
         Player player=Player.LocalPlayer; if(shopOpen||player==null||player.BlockInputs||player.Dying.IsDead)return null;
-        var item=player.Holding.HeldItem; if(ChairItem.Is(item))return item; return RayChair(4f);
+        var item=player.Holding.HeldItem; if(ChairItem.Is(item))return item; return RayChair(Rules.UseRange);
     }
     /// <summary>
     /// True whenever E or the shop is in use by this add-on, including a press that is still in
@@ -385,7 +385,7 @@ public sealed class Plugin : BaseUnityPlugin {
     /// The first hit that is neither the player nor the held chair decides the result. Water or a
     /// steep surface fails at once instead of being looked past.
     /// </summary>
-    private bool CrosshairSurface(Item held,out RaycastHit surface){surface=default;Player player=Player.LocalPlayer;if(player==null||player.CamObject==null)return false;foreach(var hit in Physics.RaycastAll(player.CamObject.position,player.CamObject.forward,8f,~0,QueryTriggerInteraction.Ignore).OrderBy(h=>h.distance)){if(hit.collider.GetComponentInParent<Player>()==player)continue;if(hit.collider.GetComponentInParent<Item>()==held)continue;if(hit.collider.gameObject.layer==LayerMask.NameToLayer("Water")||!Rules.SurfaceAllowed(hit.normal.y))return false;surface=hit;return true;}return false;}
+    private bool CrosshairSurface(Item held,out RaycastHit surface){surface=default;Player player=Player.LocalPlayer;if(player==null||player.CamObject==null)return false;foreach(var hit in Physics.RaycastAll(player.CamObject.position,player.CamObject.forward,Rules.DeployRange,~0,QueryTriggerInteraction.Ignore).OrderBy(h=>h.distance)){if(hit.collider.GetComponentInParent<Player>()==player)continue;if(hit.collider.GetComponentInParent<Item>()==held)continue;if(hit.collider.gameObject.layer==LayerMask.NameToLayer("Water")||!Rules.SurfaceAllowed(hit.normal.y))return false;surface=hit;return true;}return false;}
     private void FireHeldAction(Item target) {
         Selected=ChairItem.Serial(target);
         if(target.SyncedHolder==Player.LocalPlayer){if(!CrosshairSurface(target,out RaycastHit surface)){SetStatus("Look at an upward-facing surface within 8 metres.");return;}Send("deploy",surface.point,surface.normal,kind:0);}
@@ -395,13 +395,13 @@ public sealed class Plugin : BaseUnityPlugin {
         // A press records the target. While seated, the press belongs to standing instead.
         if(keyboard.eKey.wasPressedThisFrame){seatPressed=IsLocalSeated;activeTarget=seatPressed?null:InteractionTarget();useStarted=Time.unscaledTime;holdFired=false;}
         // Holding for 0.8 s fires deploy or pick up once per press.
-        if(activeTarget!=null&&keyboard.eKey.isPressed&&!holdFired&&Time.unscaledTime-useStarted>=.8f){holdFired=true;FireHeldAction(activeTarget);}
+        if(activeTarget!=null&&keyboard.eKey.isPressed&&!holdFired&&Time.unscaledTime-useStarted>=Rules.HoldSeconds){holdFired=true;FireHeldAction(activeTarget);}
         // A release before the hold fires counts as a tap: stand when seated, otherwise sit on a
         // chair the player isn't holding.
         if(keyboard.eKey.wasReleasedThisFrame){ if(seatPressed){Send("stand",serial:LocalSeatSerial);} else if(activeTarget!=null&&!holdFired&&activeTarget.SyncedHolder!=Player.LocalPlayer){Send("sit",serial:ChairItem.Serial(activeTarget));} activeTarget=null;holdFired=false;seatPressed=false; }
         // Clears a target left over when a release was missed, 2 s after the press.
         if(!keyboard.eKey.isPressed&&!keyboard.eKey.wasReleasedThisFrame&&activeTarget!=null&&Time.unscaledTime-useStarted>2f){activeTarget=null;holdFired=false;}
     }
-    private void DrawInteractionHint() { if(IsLocalSeated){if(hintStyle==null)hintStyle=new GUIStyle(GUI.skin.box){fontSize=15,fontStyle=FontStyle.Bold,alignment=TextAnchor.MiddleCenter};GUI.Box(new Rect(Screen.width/2f-270,Screen.height*.73f,540,42),"Tap E or Space to stand",hintStyle);return;}Item target=activeTarget??InteractionTarget();if(target==null)return;bool deploy=target.SyncedHolder==Player.LocalPlayer;var data=Find(ChairItem.Serial(target));string text=deploy?"Hold E to deploy "+ChairItem.Name(ChairItem.Kind(target)):((data!=null&&data.occupant!=0?"Occupied - ":"Tap E to sit  |  Hold E to pick up  |  ")+ChairItem.Name(ChairItem.Kind(target))+" - Owner: "+(data==null||string.IsNullOrEmpty(data.ownerName)?"Unknown":data.ownerName));if(activeTarget!=null&&Keyboard.current!=null&&Keyboard.current.eKey.isPressed)text+="   "+Mathf.Clamp01((Time.unscaledTime-useStarted)/.8f).ToString("P0");if(hintStyle==null)hintStyle=new GUIStyle(GUI.skin.box){fontSize=15,fontStyle=FontStyle.Bold,alignment=TextAnchor.MiddleCenter};GUI.Box(new Rect(Screen.width/2f-370,Screen.height*.73f,740,42),text,hintStyle);
+    private void DrawInteractionHint() { if(IsLocalSeated){if(hintStyle==null)hintStyle=new GUIStyle(GUI.skin.box){fontSize=15,fontStyle=FontStyle.Bold,alignment=TextAnchor.MiddleCenter};GUI.Box(new Rect(Screen.width/2f-270,Screen.height*.73f,540,42),"Tap E or Space to stand",hintStyle);return;}Item target=activeTarget??InteractionTarget();if(target==null)return;bool deploy=target.SyncedHolder==Player.LocalPlayer;var data=Find(ChairItem.Serial(target));string text=deploy?"Hold E to deploy "+ChairItem.Name(ChairItem.Kind(target)):((data!=null&&data.occupant!=0?"Occupied - ":"Tap E to sit  |  Hold E to pick up  |  ")+ChairItem.Name(ChairItem.Kind(target))+" - Owner: "+(data==null||string.IsNullOrEmpty(data.ownerName)?"Unknown":data.ownerName));if(activeTarget!=null&&Keyboard.current!=null&&Keyboard.current.eKey.isPressed)text+="   "+Mathf.Clamp01((Time.unscaledTime-useStarted)/Rules.HoldSeconds).ToString("P0");if(hintStyle==null)hintStyle=new GUIStyle(GUI.skin.box){fontSize=15,fontStyle=FontStyle.Bold,alignment=TextAnchor.MiddleCenter};GUI.Box(new Rect(Screen.width/2f-370,Screen.height*.73f,740,42),text,hintStyle);
     }
 }
