@@ -164,7 +164,7 @@ namespace FishingChairsMod {
                 AccessTools.Field(typeof(Item), "_renderers").SetValue(item, visual.GetComponentsInChildren<Renderer>(true).Where(r=>r.enabled).ToList());
                 var network=item.GetComponent<NetworkObject>(); network.SetIsSpawnable(true);
                 InstanceFinder.NetworkManager.GetPrefabObjects<SinglePrefabObjects>(Rules.PrefabCollections[k], true).AddObject(network, false, true);
-                spawnables.Add(Rules.ItemIds[k], item); ((Dictionary<byte, Item>)AccessTools.Field(typeof(GameInfo), "_allItems").GetValue(null)).Add(Rules.ItemIds[k], item);
+                spawnables.Add(Rules.ItemIds[k], item); allItems.Add(Rules.ItemIds[k], item);
                 ((Dictionary<string, Item>)AccessTools.Field(typeof(GameInfo), "_nameToSpawnable").GetValue(null)).Add("fishingchairsmod" + k, item);
                 // Set last, so Ready becomes true only once all three are fully registered.
                 Prefabs[k] = item;

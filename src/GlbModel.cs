@@ -102,7 +102,7 @@ namespace FishingChairsMod
             {
                 int textureIndex = (int)gltf["materials"][0]["pbrMetallicRoughness"]["baseColorTexture"]["index"];
                 int imageIndex = (int)gltf["textures"][textureIndex]["source"];
-                int viewIndex = (int)((JObject)images[imageIndex])["bufferView"];
+                int viewIndex = (int)images[imageIndex]["bufferView"];
                 JObject view = (JObject)gltf["bufferViews"][viewIndex];
                 int offset = Value(view, "byteOffset"), length = Value(view, "byteLength"); byte[] data = new byte[length]; Buffer.BlockCopy(binary, offset, data, 0, length);
                 // LoadImage replaces this 2x2 placeholder's size with the decoded image's.
